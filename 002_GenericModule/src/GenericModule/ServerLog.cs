@@ -1,0 +1,8 @@
+using System;
+
+namespace GenericModule;
+
+public class ServerInfoEventArgs(string info) : EventArgs
+{
+    public string Info { get; } = info;
+}
