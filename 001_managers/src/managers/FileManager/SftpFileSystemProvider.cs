@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using ModuleShared;
 using Rebex.IO.FileSystem;
-using static WebMethods;
+using static FileManagerPlugin.WebMethods;
 
 namespace FileManagerPlugin;
 

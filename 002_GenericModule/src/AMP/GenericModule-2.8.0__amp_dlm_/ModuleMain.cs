@@ -455,7 +455,7 @@ namespace GenericModule
                 // Seeding a newly-added selection setting from a file value: match the value against the spec's dropdown options. If it isn't one of them, log it and seed it anyway.
                 if (RestrictTo != null && spec.EnumValues != null && spec.EnumValues.Count > 0)
                 {
-                    var validOptions = spec.InputType == "checkbox" ? spec.EnumValues.Values : spec.EnumValues.Keys;
+                    IEnumerable<string> validOptions = spec.InputType == "checkbox" ? spec.EnumValues.Values : spec.EnumValues.Keys;
                     var matchingOption = validOptions.FirstOrDefault(k => k != null && k.Equals(importValue, StringComparison.OrdinalIgnoreCase));
 
                     if (matchingOption != null)
