@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -15,22 +14,6 @@ namespace Tests;
 
 public class FileManagerPluginTests
 {
-    // Records what the plugin logs.
-    private sealed class RecordingLogger : ILogger
-    {
-        public readonly ConcurrentQueue<string> Lines = new();
-        void Write(string level, string message, object[] args) => Lines.Enqueue($"[{level}] {(args.Length > 0 ? string.Format(message, args) : message)}");
-        public void Info(string message, params object[] args) => Write("Info", message, args);
-        public void Debug(string message, params object[] args) => Write("Debug", message, args);
-        public void Warning(string message, params object[] args) => Write("Warning", message, args);
-        public void Error(string message, params object[] args) => Write("Error", message, args);
-        public void Notice(string message, params object[] args) => Write("Notice", message, args);
-        public void Activity(string message, params object[] args) => Write("Activity", message, args);
-        public void Developer(string message, params object[] args) => Write("Developer", message, args);
-        public void WriteException(Exception ex) => Write("Error", ex.Message, []);
-        public void WriteExceptionDebug(Exception ex) => Write("Debug", ex.Message, []);
-    }
-
     // The application the plugin sits beside: only its base directory matters here.
     private sealed class TestApp(string baseDirectory) : IApplicationWrapper
     {

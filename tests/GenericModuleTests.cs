@@ -340,23 +340,6 @@ public class GenericModuleTests
         return port;
     }
 
-    private sealed class RecordingLogger : ILogger
-    {
-        private readonly ConcurrentQueue<string> lines = new();
-        private void Add(string level, string message, object[] args) => lines.Enqueue($"{level} {(args.Length > 0 ? string.Format(message, args) : message)}");
-        public bool Has(string text) => lines.Any(l => l.Contains(text));
-        public Task<bool> EventuallyHas(string text) => Eventually(() => Has(text));
-        public void Info(string message, params object[] args) => Add("Info", message, args);
-        public void Debug(string message, params object[] args) => Add("Debug", message, args);
-        public void Warning(string message, params object[] args) => Add("Warning", message, args);
-        public void Error(string message, params object[] args) => Add("Error", message, args);
-        public void Notice(string message, params object[] args) => Add("Notice", message, args);
-        public void Activity(string message, params object[] args) => Add("Activity", message, args);
-        public void Developer(string message, params object[] args) => Add("Developer", message, args);
-        public void WriteException(Exception ex) => lines.Enqueue("Exception " + ex.Message);
-        public void WriteExceptionDebug(Exception ex) => lines.Enqueue("Exception " + ex.Message);
-    }
-
     private sealed class Instance : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "gminstance-" + Guid.NewGuid().ToString("N"));
