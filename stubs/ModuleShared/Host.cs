@@ -214,10 +214,6 @@ namespace ModuleShared
         bool ExclusiveMode { get; set; }
         DirectoryInfo GetDirectory(string Name, string SubDirectory = "");
         FileInfo GetFile(string Name, string FilePath = "");
-        void RegisterDirectory(string Name, DirectoryInfo BaseDirectory);
-        void RegisterRange(IEnumerable<KeyValuePair<string, DirectoryInfo>> Values);
-        void RemoveDirectory(string Name);
-        void RemoveAll();
     }
 
     // AMP's direct (non-chunked) transfers go through the registered handler.
