@@ -150,7 +150,7 @@ public class GenericModuleTests
         Assert.Equal(ApplicationState.Stopped, i.App.State);
         i.App.Start();
         i.App.WriteLine("quit");
-        Assert.True(await Eventually(() => i.App.State == ApplicationState.Stopped));
+        Assert.True(await RecordingLogger.Eventually(() => i.App.State == ApplicationState.Stopped));
     }
 
     [Fact]
@@ -323,13 +323,6 @@ public class GenericModuleTests
 
     private const string SteamSources = """App.UpdateSources=[{"UpdateSource":"SteamCMD","UpdateSourceData":"1007"},{"UpdateSource":"SteamCMD","UpdateSourceData":"222","UpdateSourceConditionSetting":"Branch","UpdateSourceConditionValue":"beta","UpdateSourceVersion":"{{BetaName}}"},{"UpdateSource":"SteamCMD","UpdateSourceData":"111"}]""";
     private static readonly string[] EchoServer = ["App.ExecutableLinux=server.sh", "App.CommandLineArgs={{$MaxUsers}}"];
-
-    private static async Task<bool> Eventually(Func<bool> condition)
-    {
-        for (var n = 0; n < 100 && !condition(); n++)
-            await Task.Delay(100);
-        return condition();
-    }
 
     private static int FreePort()
     {

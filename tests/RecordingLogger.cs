@@ -9,11 +9,14 @@ internal sealed class RecordingLogger : ILogger
     public readonly ConcurrentQueue<string> Lines = new();
     private void Write(string level, string message, object[] args) => Lines.Enqueue($"[{level}] {(args.Length > 0 ? string.Format(message, args) : message)}");
     public bool Has(string text) => Lines.Any(l => l.Contains(text));
-    public async Task<bool> EventuallyHas(string text)
+    public Task<bool> EventuallyHas(string text) => Eventually(() => Has(text));
+
+    // Polls for up to ten seconds.
+    public static async Task<bool> Eventually(Func<bool> condition)
     {
-        for (var n = 0; n < 100 && !Has(text); n++)
+        for (var n = 0; n < 100 && !condition(); n++)
             await Task.Delay(100);
-        return Has(text);
+        return condition();
     }
     public void Info(string message, params object[] args) => Write("Info", message, args);
     public void Debug(string message, params object[] args) => Write("Debug", message, args);
