@@ -58,7 +58,7 @@ public class GenericModuleTests
                     new { FieldName = "Greeting", ParamFieldName = "greeting", DefaultValue = "hi there" }],
             files: [new { ConfigFile = "server.ini", Subsections = new[] { new { Heading = "General", SettingMappings = new Dictionary<string, string> { ["Name"] = "ServerName", ["Slots"] = "$MaxUsers" } } } },
                     new { ConfigFile = "server.properties", Subsections = new[] { new { AutoMap = true, SettingMappings = new Dictionary<string, string>() } } },
-                    new { ConfigFile = "settings.json", Subsections = new[] { new { SettingMappings = new Dictionary<string, string> { ["title"] = "Title" } } } },
+                    new { ConfigFile = "settings.json", Subsections = new[] { new { SettingMappings = new Dictionary<string, string> { ["title"] = "Title", ["motd"] = "Motd" } } } },
                     new { ConfigFile = "merge.json", ConfigType = "json", AutoMap = true },
                     new { ConfigFile = "merge.ini", ConfigType = "ini", AutoMap = true },
                     new { ConfigFile = "merge.xml", ConfigType = "xml", AutoMap = true },
@@ -76,7 +76,7 @@ public class GenericModuleTests
         Assert.Equal(["[General]", "Name=Alpha", "Slots=10"], i.ReadServerLines("server.ini"));
         Assert.Contains("Hardcore=yes", i.ReadServerLines("server.properties"));
         Assert.Contains("Title=New title", i.ReadServerLines("server.properties"));
-        Assert.Equal("New title", (string)JObject.Parse(File.ReadAllText(i.ServerPath("settings.json")))["title"]!);
+        Assert.Equal("""{"title":"New title","motd":"welcome"}""", JObject.Parse(File.ReadAllText(i.ServerPath("settings.json"))).ToString(Formatting.None));
         var json = JObject.Parse(File.ReadAllText(i.ServerPath("merge.json")));
         Assert.Equal("""{"server":{"name":"Alpha","slots":16,"pvp":true},"other":1}""", json.ToString(Formatting.None));
         Assert.Equal(["# comment", "[Game]", "Hardcore=yes", "Other=1"], i.ReadServerLines("merge.ini"));

@@ -353,7 +353,7 @@ namespace GenericModule
                         break;
 
                     case "jsonkvp":
-                        WriteConfigFile(filePath, configfile.Subsections, "\t\"{0}\":\"{1}\"", configfile, null, "{", "}");
+                        WriteConfigFile(filePath, configfile.Subsections, "\t\"{0}\":\"{1}\"", configfile, null, "{", "}", ",");
                         break;
                 }
             }
@@ -886,7 +886,7 @@ namespace GenericModule
             }
         }
 
-        private void WriteConfigFile(string finalPath, IEnumerable<MetaConfigSubsection> subsections, string configFormat, MetaConfigFile fileInfo, string? headerFormat = null, string? fileHeader = null, string? fileFooter = null)
+        private void WriteConfigFile(string finalPath, IEnumerable<MetaConfigSubsection> subsections, string configFormat, MetaConfigFile fileInfo, string? headerFormat = null, string? fileHeader = null, string? fileFooter = null, string? entrySeparator = null)
         {
             try
             {
@@ -898,12 +898,13 @@ namespace GenericModule
                 if (!string.IsNullOrEmpty(fileHeader)) sw.WriteLine(fileHeader);
 
                 var variables = Settings.App.GetSharedVariables();
+                var lines = new List<string>();
 
                 foreach (var subsection in subsections)
                 {
                     if (!string.IsNullOrWhiteSpace(headerFormat))
                     {
-                        sw.WriteLine(string.Format(headerFormat, subsection.Heading));
+                        lines.Add(string.Format(headerFormat, subsection.Heading));
                     }
 
                     if (subsection.AutoMap)
@@ -913,17 +914,18 @@ namespace GenericModule
                                 && Settings.App.HasValue(s))
                             .Select(s => new { s.FieldName, value = Settings.App.GetValue(s, platform.OS) })
                             .Select(n => string.Format(configFormat, n.FieldName, n.value))
-                            .ForEach(sw.WriteLine);
+                            .ForEach(lines.Add);
                     }
 
                     subsection.SettingMappings.Select(kvp => new
                     { name = kvp.Key, spec = DynamicSettingSpecs.FirstOrDefault(s => s.FieldName == kvp.Value), value = variables.TryGetValue(kvp.Value, out var templated) ? templated : kvp.Value })
                         .Where(n => n.spec == null || Settings.App.HasValue(n.spec))
                         .Select(n => string.Format(configFormat, n.name, n.spec == null ? n.value : Settings.App.GetValue(n.spec, platform.OS)))
-                            .ForEach(sw.WriteLine);
+                            .ForEach(lines.Add);
 
                 }
 
+                if (lines.Count > 0) sw.WriteLine(string.Join(entrySeparator + sw.NewLine, lines));
                 if (!string.IsNullOrEmpty(fileFooter)) sw.WriteLine(fileFooter);
             }
             catch (Exception ex)
