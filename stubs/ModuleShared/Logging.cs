@@ -14,17 +14,22 @@ namespace ModuleShared
         void WriteExceptionDebug(Exception ex);
     }
 
-    // Prints "[Level] message" to standard error.
+    // Prints "[Level] message" to standard error; a subclass may send the lines elsewhere.
     public class ConsoleLogger : ILogger
     {
         private static readonly object WriteLock = new();
 
-        private static void Write(string level, string message, object[] args)
+        private void Write(string level, string message, object[] args)
         {
             var text = args.Length > 0 ? string.Format(message, args) : message;
+            WriteLine($"[{level}] {text}");
+        }
+
+        protected virtual void WriteLine(string line)
+        {
             lock (WriteLock)
             {
-                Console.Error.WriteLine($"[{level}] {text}");
+                Console.Error.WriteLine(line);
             }
         }
 
