@@ -76,8 +76,9 @@ public class FileManagerPluginTests
         public bool Has(string path, NodeType type) => Exists(new NodePath(path), type);
         public DirectoryNode? MakeDirectory(DirectoryNode parent, string name) => CreateDirectory(parent, new DirectoryNode(name, parent));
         public FileNode? MakeFile(DirectoryNode parent, string name) => CreateFile(parent, new FileNode(name, parent));
-        public NodeBase? Save(NodeBase node, byte[] data) => SaveContent(node, NodeContent.CreateReadOnlyContent(new MemoryStream(data)));
-        public NodeContent? Open(NodeBase node) => GetContent(node, new NodeContentParameters());
+        public NodeBase? Save(NodeBase node, byte[] data) => SaveFrom(node, new MemoryStream(data));
+        public NodeBase? SaveFrom(NodeBase node, Stream data) => SaveContent(node, NodeContent.CreateReadOnlyContent(data));
+        public NodeContent? Open(NodeBase node, NodeContentAccess access = NodeContentAccess.Read) => GetContent(node, new NodeContentParameters(access));
         public long Length(NodeBase node) => GetLength(node);
         public NodeBase? RenameTo(NodeBase node, string name) => Rename(node, name);
         public NodeBase? MoveTo(NodeBase node, DirectoryNode target) => Move(node, target);
@@ -396,6 +397,7 @@ public class FileManagerPluginTests
         Assert.True(fs.Has("/saves", NodeType.Directory) && fs.Has("/saves/slot.txt", NodeType.File));
         Assert.Equal(0, fs.Length(file));
 
+        fs.Save(file, Encoding.UTF8.GetBytes("a longer first save"));
         fs.Save(file, Encoding.UTF8.GetBytes("progress"));
         using (var reader = new StreamReader(fs.Open(file)!.GetStream()))
             Assert.Equal("progress", reader.ReadToEnd());
@@ -433,6 +435,8 @@ public class FileManagerPluginTests
         Assert.Null(host.Web.GetFile("sub/../../outside.txt"));
         Assert.Empty(await host.Web.GetDirectoryListing(".."));
         Assert.Equal("Invalid or unsafe filename.", (await host.Web.WriteFileChunk("../evil.txt", B64("x"), 0, true)).Reason);
+        File.WriteAllText(Directory.CreateDirectory(host.App + "-sibling").FullName + "/secret.txt", "s");
+        Assert.Null(host.Web.GetFile(host.App + "-sibling/secret.txt"));
         Assert.False(Directory.Exists(Path.Combine(host.Root, "escape")) || File.Exists(Path.Combine(host.Root, "evil.txt")));
     }
 
@@ -492,5 +496,48 @@ public class FileManagerPluginTests
         }
         Assert.True((await host.Web.WriteFileChunk("big.bin", B64("-rest"), 5, true)).Status);
         Assert.Equal("first-rest", File.ReadAllText(host.P("big.bin")));
+    }
+
+    [Fact]
+    public async Task Errors_ExtensionRules_HoldForFolderUploads_UrlDownloads_FolderZips_AndExtensionlessFiles()
+    {
+        using var host = await PluginHost.StartAsync("Security.RestrictUploadExtensions=True", "Security.UploadableExtensions=[\"txt\"]",
+            "Security.RestrictDownloadExtensions=True", "Security.DownloadableExtensions=[\"txt\"]");
+        host.Put("pack/a.txt", "a");
+        host.Put("pack/tool.sh", "t");
+
+        Assert.False((await host.Web.UploadFolder("pack", [new FolderUploadFile { RelativePath = "up/run.sh", Base64Data = B64("x") }])).Status);
+        Assert.False(File.Exists(host.P("pack/up/run.sh")));
+        Assert.Equal("Invalid file extension.", host.Web.DownloadFileFromURL(new Uri("http://127.0.0.1:9/tool.exe"), "").Reason);
+        Assert.Equal("Invalid file extension.", (await host.Web.WriteFileChunk("Makefile", B64("all:"), 0, true)).Reason);
+
+        using var zip = new ZipArchive(new MemoryStream(Convert.FromBase64String((await host.Web.DownloadFolderAsZip("pack")).Result!)));
+        Assert.Equal(["a.txt"], zip.Entries.Select(e => e.FullName));
+    }
+
+    [Fact]
+    public async Task Errors_Sftp_ReadingNeedsDownloadRights_AndAFailedSaveReleasesTheFile()
+    {
+        using var host = await PluginHost.StartAsync();
+        host.Put("private.txt", "p");
+        var uploadOnly = new TestFileSystem(Without(FileManagerPermissions.DownloadFiles), host.Web, host.Audit, host.Log);
+        var secret = uploadOnly.List(uploadOnly.Root).Single(n => n.Name == "private.txt");
+        Assert.Null(uploadOnly.Open(secret));
+        Assert.Null(uploadOnly.Open(secret, NodeContentAccess.ReadWrite));
+        Assert.Null(uploadOnly.Open(new FileNode("ghost.txt", uploadOnly.Root)));
+        Assert.NotNull(uploadOnly.Open(new FileNode("new.txt", uploadOnly.Root), NodeContentAccess.Write));
+
+        var fs = new TestFileSystem(host.Admin, host.Web, host.Audit, host.Log);
+        Assert.ThrowsAny<IOException>(() => fs.Open(new FileNode("ghost.txt", fs.Root)));
+        Assert.False(File.Exists(host.P("ghost.txt")));
+        var node = fs.List(fs.Root).Single(n => n.Name == "private.txt");
+        Assert.ThrowsAny<IOException>(() => fs.SaveFrom(node, new BrokenStream()));
+        File.Open(host.P("private.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+    }
+
+    // A client that drops mid-transfer.
+    private sealed class BrokenStream : MemoryStream
+    {
+        public override int Read(byte[] buffer, int offset, int count) => throw new IOException("connection lost");
     }
 }

@@ -140,12 +140,15 @@ namespace FileManagerPlugin
                 }
             }
 
-            bool IsMainDirectory = Info.FullName.StartsWith(mainDIDir.FullName, this.PlatformPathComparer);
+            // Inside a directory means at or below its separator: a sibling sharing its name as a prefix is outside
+            bool IsWithin(string dir) => (Info.FullName + Path.DirectorySeparatorChar).StartsWith(dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, this.PlatformPathComparer);
+
+            bool IsMainDirectory = IsWithin(mainDIDir.FullName);
             if (IsMainDirectory)
                 return true;
 
             // Check VDS
-            return _vds.Directories.Any(k => Info.FullName.StartsWith(k.Value.FullName, this.PlatformPathComparer));
+            return _vds.Directories.Any(k => IsWithin(k.Value.FullName));
         }
 
         /// <summary>
@@ -470,7 +473,7 @@ namespace FileManagerPlugin
                 return true;
             }
 
-            return _settings.Security.UploadableExtensions.Contains(ext[1..], StringComparer.InvariantCultureIgnoreCase);
+            return _settings.Security.UploadableExtensions.Contains(ext.TrimStart('.'), StringComparer.InvariantCultureIgnoreCase);
         }
 
         private bool CanDownloadExtension(string ext)
@@ -480,7 +483,7 @@ namespace FileManagerPlugin
                 return true;
             }
 
-            return _settings.Security.DownloadableExtensions.Contains(ext[1..], StringComparer.InvariantCultureIgnoreCase);
+            return _settings.Security.DownloadableExtensions.Contains(ext.TrimStart('.'), StringComparer.InvariantCultureIgnoreCase);
         }
 
         public FileInfo GetFile(string Filename, bool throwIfNotExists = false)
@@ -1157,6 +1160,11 @@ namespace FileManagerPlugin
                 return ActionResult.AccessDenied;
             }
 
+            if (!CanUploadExtension(Path.GetExtension(targetFile)))
+            {
+                return ActionResult.FailureReason("Invalid file extension.");
+            }
+
             _log.Activity($"Downloading from {Source} to {TargetDirectory}");
             var newTask = _tasks.CreateTask("Downloading file", Source.ToString());
 
@@ -1517,6 +1525,8 @@ namespace FileManagerPlugin
             {
                 // Create zip archive
                 ZipFile.CreateFromDirectory(directory.FullName, tempZipPath, CompressionLevel.Optimal, false);
+                using (var zip = ZipFile.Open(tempZipPath, ZipArchiveMode.Update))
+                    zip.Entries.Where(e => e.Name.Length > 0 && !CanDownloadExtension(Path.GetExtension(e.Name))).ToList().ForEach(e => e.Delete());
 
                 // Read the zip file as base64
                 var zipBytes = await File.ReadAllBytesAsync(tempZipPath);
@@ -1556,7 +1566,7 @@ namespace FileManagerPlugin
                 foreach (var fileUpload in Files)
                 {
                     var fullPath = Path.Combine(targetDir.FullName, fileUpload.RelativePath);
-                    if (!MayAccessFileOrPath(fullPath))
+                    if (!MayAccessFileOrPath(fullPath) || !CanUploadExtension(Path.GetExtension(fullPath)))
                     {
                         return ActionResult.AccessDenied;
                     }

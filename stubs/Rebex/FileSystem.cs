@@ -58,8 +58,22 @@ namespace Rebex.IO.FileSystem
         public override NodeType NodeType => NodeType.File;
     }
 
+    // What the client opened a file for.
+    public enum NodeContentAccess
+    {
+        Read,
+        Write,
+        ReadWrite
+    }
+
     public class NodeContentParameters
     {
+        public NodeContentParameters(NodeContentAccess accessType)
+        {
+            AccessType = accessType;
+        }
+
+        public NodeContentAccess AccessType { get; }
     }
 
     public class NodeContent

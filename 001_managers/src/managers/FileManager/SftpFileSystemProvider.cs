@@ -115,7 +115,10 @@ internal class SftpFileSystemProvider : ReadWriteFileSystemProvider
 
     protected override NodeContent GetContent(NodeBase node, NodeContentParameters contentParameters)
     {
-        if (session.HasPermission(FileManagerPermissions.UploadFiles))
+        // Writing takes upload rights; a stream that can also read takes download rights too.
+        var access = contentParameters.AccessType;
+        if (access != NodeContentAccess.Read && session.HasPermission(FileManagerPermissions.UploadFiles)
+            && (access == NodeContentAccess.Write || session.HasPermission(FileManagerPermissions.DownloadFiles)))
             return NodeContent.CreateImmediateWriteContent(vfs.GetFile(node.Path.StringPath[1..]).Open(FileMode.OpenOrCreate, FileAccess.ReadWrite));
         
         if (session.HasPermission(FileManagerPermissions.DownloadFiles))
@@ -185,7 +188,7 @@ internal class SftpFileSystemProvider : ReadWriteFileSystemProvider
         session.UpdateLastActivity();
 
         audit.AddAuditLogEntry(SFTPEvents.Upload, node.Path.StringPath);
-        var fs = vfs.GetFile(node.Path.StringPath[1..]).OpenWrite();
+        using var fs = vfs.GetFile(node.Path.StringPath[1..]).Create();
         
         content.GetStream().CopyTo(fs, 256 * 1024);
         fs.Flush();
