@@ -24,6 +24,7 @@ public class GenericModuleTests
             specs: [new { FieldName = "$MaxUsers" },
                     new { FieldName = "Token", DefaultValue = "{{NewGuid()}}" },
                     new { FieldName = "Pin", DefaultValue = "{{RandomDigits(6)}}" },
+                    new { FieldName = "Code", DefaultValue = "{{RandomDigits()}}" },
                     new { FieldName = "Pvp", InputType = "checkbox", DefaultValue = "True" },
                     new { FieldName = "Name", ParamFieldName = "server.name", DefaultValue = "x" }],
             files: [new { ConfigFile = "a.json", Importable = true }, new { ConfigFile = "b.properties", Importable = true },
@@ -34,8 +35,9 @@ public class GenericModuleTests
         Assert.Equal(32, m.Settings.App.MaxUsers);
         Assert.True(Guid.TryParse(m.Backing["Token"], out _));
         Assert.Matches("^[0-9]{6}$", m.Backing["Pin"]);
+        Assert.Matches("^[0-9]{8}$", m.Backing["Code"]);
         Assert.Equal(["True", "False"], m.DynamicSettingSpecs.Single(s => s.FieldName == "Pvp").EnumValues!.Keys);
-        Assert.Equal(["$MaxUsers", "Token", "Pin", "Pvp", "server.name"], m.DynamicSettingSpecs.Select(s => s.ParamFieldName));
+        Assert.Equal(["$MaxUsers", "Token", "Pin", "Code", "Pvp", "server.name"], m.DynamicSettingSpecs.Select(s => s.ParamFieldName));
         Assert.Equal(["jsonkvp", "kvp", "ini", "template"], m.MetaConfigFiles.Select(f => f.ConfigType));
         Assert.Equal([".json", ".properties"], m.Settings.Meta.ImportableExtensions);
         Assert.Equal(["d.txt"], m.Settings.Meta.ExclusiveControlFilenames);
@@ -58,7 +60,7 @@ public class GenericModuleTests
                     new { FieldName = "Greeting", ParamFieldName = "greeting", DefaultValue = "hi there" }],
             files: [new { ConfigFile = "server.ini", Subsections = new[] { new { Heading = "General", SettingMappings = new Dictionary<string, string> { ["Name"] = "ServerName", ["Slots"] = "$MaxUsers" } } } },
                     new { ConfigFile = "server.properties", Subsections = new[] { new { AutoMap = true, SettingMappings = new Dictionary<string, string>() } } },
-                    new { ConfigFile = "settings.json", Subsections = new[] { new { SettingMappings = new Dictionary<string, string> { ["title"] = "Title", ["motd"] = "Motd" } } } },
+                    new { ConfigFile = "settings.json", Subsections = new[] { new { SettingMappings = new Dictionary<string, string> { ["title"] = "Title", ["motd"] = "Motd", ["dir"] = "C:\\srv \"main\"" } } } },
                     new { ConfigFile = "merge.json", ConfigType = "json", AutoMap = true },
                     new { ConfigFile = "merge.ini", ConfigType = "ini", AutoMap = true },
                     new { ConfigFile = "merge.xml", ConfigType = "xml", AutoMap = true },
@@ -76,7 +78,7 @@ public class GenericModuleTests
         Assert.Equal(["[General]", "Name=Alpha", "Slots=10"], i.ReadServerLines("server.ini"));
         Assert.Contains("Hardcore=yes", i.ReadServerLines("server.properties"));
         Assert.Contains("Title=New title", i.ReadServerLines("server.properties"));
-        Assert.Equal("""{"title":"New title","motd":"welcome"}""", JObject.Parse(File.ReadAllText(i.ServerPath("settings.json"))).ToString(Formatting.None));
+        Assert.Equal("""{"title":"New title","motd":"welcome","dir":"C:\\srv \"main\""}""", JObject.Parse(File.ReadAllText(i.ServerPath("settings.json"))).ToString(Formatting.None));
         var json = JObject.Parse(File.ReadAllText(i.ServerPath("merge.json")));
         Assert.Equal("""{"server":{"name":"Alpha","slots":16,"pvp":true},"other":1}""", json.ToString(Formatting.None));
         Assert.Equal(["# comment", "[Game]", "Hardcore=yes", "Other=1"], i.ReadServerLines("merge.ini"));
@@ -319,6 +321,20 @@ public class GenericModuleTests
 
         Assert.False(i.Methods.RefreshToolDiscovery("Nope").Status);
         Assert.False((await i.Methods.RefreshRemoteOptions("Level")).Status);
+    }
+
+    [Fact]
+    public async Task Errors_MalformedManifests_AreLogged_AndWritingAndImportingGoOn()
+    {
+        using var i = new Instance(kvp: [], specs: [], files: []);
+        File.WriteAllText("configmanifest.json", "{ not json");
+        File.WriteAllText("metaconfig.json", "[ broken");
+        await i.StartAsync();
+
+        i.Module.WriteMetaconfigs();
+        Assert.Empty(i.Module.ImportMetaconfigs());
+        Assert.False(i.Methods.RefreshToolDiscovery("Name").Status);
+        Assert.True(i.Log.Has("unable to read settings manifest file.") && i.Log.Has("unable to read meta config manifest file."));
     }
 
     private const string SteamSources = """App.UpdateSources=[{"UpdateSource":"SteamCMD","UpdateSourceData":"1007"},{"UpdateSource":"SteamCMD","UpdateSourceData":"222","UpdateSourceConditionSetting":"Branch","UpdateSourceConditionValue":"beta","UpdateSourceVersion":"{{BetaName}}"},{"UpdateSource":"SteamCMD","UpdateSourceData":"111"}]""";

@@ -116,6 +116,7 @@ namespace GenericModule
                 {
                     log.Error("unable to read settings manifest file.");
                     log.WriteException(ex);
+                    DynamicSettingSpecs ??= [];
                 }
             }
             else
@@ -152,6 +153,7 @@ namespace GenericModule
                 {
                     log.Error("unable to read meta config manifest file.");
                     log.WriteException(ex);
+                    MetaConfigFiles ??= [];
                 }
             }
             else
@@ -176,7 +178,7 @@ namespace GenericModule
             return match.Groups[1].Value.ToLowerInvariant() switch
             {
                 "newguid" => Guid.NewGuid().ToString(),
-                "randomdigits" => RandomDigits(match.Groups[2].Success ? match.Groups[2].Value.CoerceInto<int>() : 8),
+                "randomdigits" => RandomDigits(match.Groups[2].Length > 0 ? match.Groups[2].Value.CoerceInto<int>() : 8),
                 _ => defaultValue,
             };
         }
@@ -899,6 +901,7 @@ namespace GenericModule
 
                 var variables = Settings.App.GetSharedVariables();
                 var lines = new List<string>();
+                string? Escape(string? text) => fileInfo.ConfigType == "jsonkvp" ? JsonConvert.ToString(text ?? "")[1..^1] : text;
 
                 foreach (var subsection in subsections)
                 {
@@ -913,14 +916,14 @@ namespace GenericModule
                             !s.IncludeInCommandLine
                                 && Settings.App.HasValue(s))
                             .Select(s => new { s.FieldName, value = Settings.App.GetValue(s, platform.OS) })
-                            .Select(n => string.Format(configFormat, n.FieldName, n.value))
+                            .Select(n => string.Format(configFormat, Escape(n.FieldName), Escape(n.value)))
                             .ForEach(lines.Add);
                     }
 
                     subsection.SettingMappings.Select(kvp => new
                     { name = kvp.Key, spec = DynamicSettingSpecs.FirstOrDefault(s => s.FieldName == kvp.Value), value = variables.TryGetValue(kvp.Value, out var templated) ? templated : kvp.Value })
                         .Where(n => n.spec == null || Settings.App.HasValue(n.spec))
-                        .Select(n => string.Format(configFormat, n.name, n.spec == null ? n.value : Settings.App.GetValue(n.spec, platform.OS)))
+                        .Select(n => string.Format(configFormat, Escape(n.name), Escape(n.spec == null ? n.value : Settings.App.GetValue(n.spec, platform.OS))))
                             .ForEach(lines.Add);
 
                 }
