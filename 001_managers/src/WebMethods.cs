@@ -1525,8 +1525,11 @@ namespace FileManagerPlugin
             {
                 // Create zip archive
                 ZipFile.CreateFromDirectory(directory.FullName, tempZipPath, CompressionLevel.Optimal, false);
-                using (var zip = ZipFile.Open(tempZipPath, ZipArchiveMode.Update))
+                if (_settings.Security.RestrictDownloadExtensions)
+                {
+                    using var zip = ZipFile.Open(tempZipPath, ZipArchiveMode.Update);
                     zip.Entries.Where(e => e.Name.Length > 0 && !CanDownloadExtension(Path.GetExtension(e.Name))).ToList().ForEach(e => e.Delete());
+                }
 
                 // Read the zip file as base64
                 var zipBytes = await File.ReadAllBytesAsync(tempZipPath);
