@@ -53,12 +53,10 @@ namespace FileManagerPlugin
         // This function is called during startup and allows you to register new API routes and set up initialization. 
         public override Task<WebMethodsBase?> InitAsync()
         {
-            WebMethods res = new WebMethods(_settings, _tasks, _platform.OS, _log, vds, info.InstanceDirectory, _app.BaseDirectory);
-            vfs = res;
+            vfs = new WebMethods(_settings, _tasks, _platform.OS, _log, vds, info.InstanceDirectory, _app.BaseDirectory);
             _features.RegisterFeature<IVirtualDirectoryService>(vds);
-            _features.RegisterFeature<IWSTransferHandler>(res);
-            Task<WebMethodsBase?> task = Task.FromResult<WebMethodsBase?>(res);
-            return task;
+            _features.RegisterFeature<IWSTransferHandler>(vfs);
+            return Task.FromResult<WebMethodsBase?>(vfs);
         }
 
         public override bool HasFrontendContent => true;
@@ -226,7 +224,7 @@ namespace FileManagerPlugin
             }
         }
 
-        private int HandleUnzip(string[] args, SshConsole info, ServerSession serverSession)
+        private int HandleUnzip(string[] args, SshConsole console, ServerSession serverSession)
         {
             if (serverSession.Context is not IWebSession session)
                 return -1;
@@ -236,37 +234,37 @@ namespace FileManagerPlugin
 
             if (args.Length < 1)
             {
-                info.WriteLine("Filename required.");
+                console.WriteLine("Filename required.");
                 return 1;
             }
 
-            string path = $"{info.CurrentPath[1..]}/{args.FirstOrDefault()}";
-            string target = $"{info.CurrentPath[1..]}";
+            string path = $"{console.CurrentPath[1..]}/{args.FirstOrDefault()}";
+            string target = $"{console.CurrentPath[1..]}";
 
             var res = vfs.ExtractArchive(path, target);
 
             //AMP can actually perform successful but long-running tasks, so listen for those!
             if (res is RunningTask task)
             {
-                info.WriteLine($"Extracting {path} to {target}...");
+                console.WriteLine($"Extracting {path} to {target}...");
                 EventHandler<EventArgs> progressHandler = (s, e) =>
                 {
-                    info.WriteLine($"Extracting: {task.ProgressPercent}%...");
+                    console.WriteLine($"Extracting: {task.ProgressPercent}%...");
                 };
                 task.ProgressChanged += progressHandler;
                 task.WaitForCompletionAsync().UnwrapTask();
                 task.ProgressChanged -= progressHandler;
-                info.WriteLine("\nDone!");
+                console.WriteLine("\nDone!");
                 return 0;
             }else if (!res.Status)
             {
-                info.WriteLine($"Unable to unzip: {res.Reason}");
+                console.WriteLine($"Unable to unzip: {res.Reason}");
                 return 1;
             }
             return 0;
         }
 
-		private int HandleWget(string[] args, SshConsole info, ServerSession serverSession)
+		private int HandleWget(string[] args, SshConsole console, ServerSession serverSession)
 		{
 			if (serverSession.Context is not IWebSession session)
 				return -1;
@@ -276,65 +274,64 @@ namespace FileManagerPlugin
 
 			if (args.Length < 1)
 			{
-				info.WriteLine("URL required.");
+				console.WriteLine("URL required.");
 				return 1;
 			}
 
 			if (!Uri.TryCreate(args.FirstOrDefault(), UriKind.Absolute, out Uri? uri))
 			{
-				info.WriteLine("Invalid URI.");
+				console.WriteLine("Invalid URI.");
 				return 1;
 			}
 
-			string path = $"{info.CurrentPath[1..]}/{uri.Segments.LastOrDefault()}";
+			string path = $"{console.CurrentPath[1..]}/{uri.Segments.LastOrDefault()}";
 			FileInfo? file = vfs.GetFile(path, false);
 
 			if (file == null)
 			{
-				info.WriteLine("Can't do that.");
+				console.WriteLine("Can't do that.");
 				return 1;
 			}
 			else
 			{
 				RunningTask task = new(null);
-				info.WriteLine($"Downloading {uri} to {path}...");
+				console.WriteLine($"Downloading {uri} to {path}...");
 				EventHandler<EventArgs> progressHandler = (s, e) =>
 				{
-					info.WriteLine($"Downloading: {task.ProgressPercent}%...");
+					console.WriteLine($"Downloading: {task.ProgressPercent}%...");
 				};
 				task.ProgressChanged += progressHandler;
 				Utilities.DownloadFileWithProgressAsync(uri.ToString(), file.FullName, task, true, "CaldaNix-AMP/2").UnwrapTask();
 				task.ProgressChanged -= progressHandler;
-				info.WriteLine("\nDone!");
+				console.WriteLine("\nDone!");
 				return 0;
 			}
 		}
 
-        private int HandleMd5sum(string[] args, SshConsole info)
+        private int HandleMd5sum(string[] args, SshConsole console)
         {
             if (args.Length < 1)
             {
-                info.WriteLine("Filename required.");
+                console.WriteLine("Filename required.");
                 return 1;
             }
-            WebMethods wm = vfs;
-            FileInfo? file = wm.GetFile($"{info.CurrentPath[1..]}/{args.FirstOrDefault()}", false);
+            FileInfo? file = vfs.GetFile($"{console.CurrentPath[1..]}/{args.FirstOrDefault()}", false);
 
             if (file == null)
             {
-                info.WriteLine("No such file.");
+                console.WriteLine("No such file.");
                 return 1;
             }
             using (MD5 md5 = MD5.Create())
             using (FileStream fs = file.OpenRead())
             {
                 string val = BitConverter.ToString(md5.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
-                info.WriteLine($"{val}\t{file.Name}");
+                console.WriteLine($"{val}\t{file.Name}");
             }
             return 0;
         }
 
-        private int HandleCat(string[] args, SshConsole info, ServerSession serverSession)
+        private int HandleCat(string[] args, SshConsole console, ServerSession serverSession)
         {
             if (serverSession.Context is not IWebSession session)
                 return -1;
@@ -344,15 +341,14 @@ namespace FileManagerPlugin
 
             if (args.Length < 1)
             {
-                info.WriteLine("Filename required.");
+                console.WriteLine("Filename required.");
                 return 1;
             }
-            WebMethods wm = vfs;
-            FileInfo? file = wm.GetFile($"{info.CurrentPath[1..]}/{args.FirstOrDefault()}", false);
+            FileInfo? file = vfs.GetFile($"{console.CurrentPath[1..]}/{args.FirstOrDefault()}", false);
 
             if (file == null)
             {
-                info.WriteLine("No such file.");
+                console.WriteLine("No such file.");
                 return 1;
             }
             try
@@ -360,13 +356,13 @@ namespace FileManagerPlugin
                 using (FileStream fs = file.OpenRead())
                 using (StreamReader sr = new(fs))
                 {
-                    info.WriteLine(sr.ReadToEnd());
+                    console.WriteLine(sr.ReadToEnd());
                     return 0;
                 }
             }
             catch (Exception ex)
             {
-                info.WriteLine($"Error reading file: {ex.Message}");
+                console.WriteLine($"Error reading file: {ex.Message}");
                 return 1;
             }
         }
