@@ -128,8 +128,8 @@ namespace FileManagerPlugin
             if (segments.Contains("..") || segments.Contains(":"))
                 return false;
 
-            DirectoryInfo mainDIDir = new DirectoryInfo(_settings.FileManager.BasePath);
-            string AbsoluteFilePath = FileOrPath.StartsWith(mainDIDir.FullName) ? FileOrPath : Path.Combine(mainDIDir.FullName, FileOrPath);
+            DirectoryInfo baseDirectory = new DirectoryInfo(_settings.FileManager.BasePath);
+            string AbsoluteFilePath = FileOrPath.StartsWith(baseDirectory.FullName) ? FileOrPath : Path.Combine(baseDirectory.FullName, FileOrPath);
 
             FileInfo Info = new FileInfo(AbsoluteFilePath);
             if (Info.Extension.Equals(".kvp", StringComparison.CurrentCultureIgnoreCase) || Info.Name.Equals("ampconfig.conf", StringComparison.CurrentCultureIgnoreCase))
@@ -143,7 +143,7 @@ namespace FileManagerPlugin
             // Inside a directory means at or below its separator: a sibling sharing its name as a prefix is outside
             bool IsWithin(string dir) => (Info.FullName + Path.DirectorySeparatorChar).StartsWith(dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, this.PlatformPathComparer);
 
-            bool IsMainDirectory = IsWithin(mainDIDir.FullName);
+            bool IsMainDirectory = IsWithin(baseDirectory.FullName);
             if (IsMainDirectory)
                 return true;
 
@@ -176,14 +176,12 @@ namespace FileManagerPlugin
             if (virtualDirectory == null)
                 return false;
 
-            DirectoryInfo mainDIDir = virtualDirectory;
-
             // Cut off the virtual directory name
             FileOrPath = String.Join(Path.DirectorySeparatorChar, segments.Skip(1));
 
-            FileInfo Info = new FileInfo(Path.Combine(mainDIDir.FullName, FileOrPath));
+            FileInfo Info = new FileInfo(Path.Combine(virtualDirectory.FullName, FileOrPath));
 
-            return Info.FullName.StartsWith(mainDIDir.FullName, this.PlatformPathComparer);
+            return Info.FullName.StartsWith(virtualDirectory.FullName, this.PlatformPathComparer);
         }
 
         private FileInfo GetLocalFile(string Filename, bool throwIfNotExists = false)
@@ -193,8 +191,8 @@ namespace FileManagerPlugin
                 throw new UnauthorizedAccessException();
             }
 
-            DirectoryInfo mainDIDir = new DirectoryInfo(_settings.FileManager.BasePath);
-            FileInfo info = new FileInfo(Path.Combine(mainDIDir.FullName, Filename));
+            DirectoryInfo baseDirectory = new DirectoryInfo(_settings.FileManager.BasePath);
+            FileInfo info = new FileInfo(Path.Combine(baseDirectory.FullName, Filename));
             if (throwIfNotExists && !info.Exists)
             {
                 throw new FileNotFoundException("The specified file does not exist.", Filename);
@@ -210,8 +208,8 @@ namespace FileManagerPlugin
                 throw new UnauthorizedAccessException();
             }
 
-            DirectoryInfo mainDIDir = new DirectoryInfo(_settings.FileManager.BasePath);
-            DirectoryInfo directory = new DirectoryInfo(Path.Combine(mainDIDir.FullName, Directory));
+            DirectoryInfo baseDirectory = new DirectoryInfo(_settings.FileManager.BasePath);
+            DirectoryInfo directory = new DirectoryInfo(Path.Combine(baseDirectory.FullName, Directory));
             if (throwIfNotExists && !directory.Exists)
             {
                 throw new FileNotFoundException("The specified directory does not exist.", Directory);
@@ -585,14 +583,14 @@ namespace FileManagerPlugin
             {
                 while (true)
                 {
-                    T ii;
+                    T item;
                     try
                     {
                         if (!enumerator.MoveNext())
                         {
                             break;
                         }
-                        ii = enumerator.Current;
+                        item = enumerator.Current;
                     }
                     catch (Exception ex)
                     {
@@ -603,11 +601,11 @@ namespace FileManagerPlugin
 
                     try
                     {
-                        results.Add(Selector(ii));
+                        results.Add(Selector(item));
                     }
                     catch(Exception ex)
                     {
-                        _log.Error($"Skipping '{Describe(ii)}' in directory listing: {ex.Message}");
+                        _log.Error($"Skipping '{Describe(item)}' in directory listing: {ex.Message}");
                         _log.WriteExceptionDebug(ex);
                     }
                 }
@@ -787,12 +785,11 @@ namespace FileManagerPlugin
             byte[] trimmedByteString = new byte[bytesRead];
             Array.Copy(byteString, trimmedByteString, bytesRead);
 
-            FileChunkData FCR = new FileChunkData
+            return new FileChunkData
             {
                 Base64Data = Convert.ToBase64String(trimmedByteString),
                 BytesLength = bytesRead
             };
-            return FCR;
         }
 
         public class FileChunkData
@@ -1304,8 +1301,8 @@ namespace FileManagerPlugin
                 Directory.CreateDirectory(TrashPath);
             }
 
-            var sourceDirName = Path.Combine(TrashPath, DirectoryName);
-            var NewDir = GetDirectory(sourceDirName);
+            var NewDirPath = Path.Combine(TrashPath, DirectoryName);
+            var NewDir = GetDirectory(NewDirPath);
 
             if (NewDir == null)
             {
@@ -1314,7 +1311,7 @@ namespace FileManagerPlugin
 
             for (int i = 0; NewDir.Exists && i < 100; i++)
             {
-                var path = $"{sourceDirName}.{i}";
+                var path = $"{NewDirPath}.{i}";
                 NewDir = GetDirectory(path);
             }
 
@@ -1416,13 +1413,13 @@ namespace FileManagerPlugin
         [RequiresPermissions(FileManagerPermissions.RenameDirectories)]
         public ActionResult RenameDirectory([ParameterDescription("The full path to the old directory")] string oldDirectory, [ParameterDescription("The name component of the new directory (not the full path)")] string NewDirectoryName)
         {
-            var fileInfo = GetDirectory(oldDirectory);
-            if (fileInfo == null)
+            var directory = GetDirectory(oldDirectory);
+            if (directory == null)
             {
                 return ActionResult.AccessDenied;
             }
 
-            var newDir = Path.Combine(fileInfo.Parent.FullName, NewDirectoryName);
+            var newDir = Path.Combine(directory.Parent.FullName, NewDirectoryName);
 
             // Is the target name allowed ?
             if (!MayAccessFileOrPath(newDir))
@@ -1437,7 +1434,7 @@ namespace FileManagerPlugin
 
             try
             {
-                fileInfo.MoveTo(newDir);
+                directory.MoveTo(newDir);
                 _log.Activity($"Renamed directory {oldDirectory} to {NewDirectoryName}");
                 return ActionResult.Success;
             }
