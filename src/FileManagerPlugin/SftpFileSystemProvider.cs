@@ -193,7 +193,7 @@ internal class SftpFileSystemProvider : ReadWriteFileSystemProvider
         content.GetStream().CopyTo(fs, 256 * 1024);
         fs.Flush();
         fs.Close();
-        return GetChildren(node.Parent, NodeType.File).FirstOrDefault(n => n.Name == node.Name) as FileNode;
+        return GetChildren(node.Parent, NodeType.File).FirstOrDefault(n => n.Name == node.Name);
     }
 
     protected override NodeBase SetTimeInfo(NodeBase node, NodeTimeInfo newTimeInfo)
@@ -209,7 +209,7 @@ internal class SftpFileSystemProvider : ReadWriteFileSystemProvider
             file.LastAccessTime = newTimeInfo.LastAccessTime;
             file.LastWriteTime = newTimeInfo.LastWriteTime;
             file.Refresh();
-            return GetChildren(node.Parent, NodeType.File).FirstOrDefault(n => n.Name == node.Name) as FileNode;
+            return GetChildren(node.Parent, NodeType.File).FirstOrDefault(n => n.Name == node.Name);
         }
         catch (Exception e)
         {
