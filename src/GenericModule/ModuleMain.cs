@@ -230,8 +230,7 @@ namespace GenericModule
 
             if (this.features.GetFeatureIsAvailable<IUpdateProvider>())
             {
-                var provider = this.features.RequestFeature<IUpdateProvider>();
-                app.UpdateProvider = provider;
+                app.UpdateProvider = this.features.RequestFeature<IUpdateProvider>();
             }
         }
 

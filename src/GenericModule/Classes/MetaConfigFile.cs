@@ -94,14 +94,13 @@ namespace GenericModule
 
 			if (ConfigType == "auto")
             {
-				string type = pathExtension switch
+				return pathExtension switch
 				{
 					".json" => "jsonkvp",
 					".properties" => "kvp",
 					".ini" => "ini",
-					_ => pathExtension[1..pathExtension.Length],
+					_ => pathExtension[1..],
 				};
-				return type;
 			}
             else
             {
