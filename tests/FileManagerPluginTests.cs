@@ -94,7 +94,7 @@ public class FileManagerPluginTests
         new WebSession("limited", "127.0.0.1", Enum.GetValues<FileManagerPermissions>().Except(denied).Cast<Enum>());
 
     [Fact]
-    public async Task F1_Listing_PutsVirtualDirectoriesFirst_FlagsExclusions_AndAppliesExtensionRules()
+    public async Task Listing_PutsVirtualDirectoriesFirst_FlagsExclusions_AndAppliesExtensionRules()
     {
         using var host = await PluginHost.StartAsync("Security.RestrictDownloadExtensions=True", "Security.DownloadableExtensions=[\"txt\"]");
         host.Put("b.txt", "b");
@@ -113,7 +113,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F2_Download_ByChunk_ByStream_AndDirect()
+    public async Task Download_ByChunk_ByStream_AndDirect()
     {
         using var host = await PluginHost.StartAsync();
         host.Put("dir/file.txt", "hello world");
@@ -131,7 +131,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F3_Upload_ByChunks_Appending_EmptyMarker_LockRelease_AndDirect()
+    public async Task Upload_ByChunks_Appending_EmptyMarker_LockRelease_AndDirect()
     {
         using var host = await PluginHost.StartAsync();
 
@@ -159,7 +159,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F4_Folders_UploadWithRelativePaths_AndDownloadAsZip()
+    public async Task Folders_UploadWithRelativePaths_AndDownloadAsZip()
     {
         using var host = await PluginHost.StartAsync();
         Directory.CreateDirectory(host.P("target"));
@@ -175,7 +175,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F5_CalculateFileMD5Sum()
+    public async Task CalculateFileMD5Sum_GivesTheFilesHash()
     {
         using var host = await PluginHost.StartAsync();
         host.Put("sum.txt", "checksum me");
@@ -186,7 +186,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F6_ChangeExclusion_AddsAndRemoves_AndTheListingShowsIt()
+    public async Task ChangeExclusion_AddsAndRemoves_AndTheListingShowsIt()
     {
         using var host = await PluginHost.StartAsync();
         host.Put("world/region.dat", "r");
@@ -201,7 +201,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F7_Archives_CreateThenExtract_WithTheUploadExtensionFilter()
+    public async Task Archives_CreateThenExtract_WithTheUploadExtensionFilter()
     {
         using var host = await PluginHost.StartAsync();
         host.Put("pack/readme.txt", "read");
@@ -224,7 +224,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F8_DownloadFileFromURL_FetchesFromALocalServerAsARunningTask()
+    public async Task DownloadFileFromURL_FetchesFromALocalServerAsARunningTask()
     {
         using var host = await PluginHost.StartAsync();
         var body = Encoding.UTF8.GetBytes(new string('z', 100_000));
@@ -253,7 +253,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F9_Rename_Copy_CreateDirectory_RenameDirectory()
+    public async Task Rename_Copy_CreateDirectory_RenameDirectory()
     {
         using var host = await PluginHost.StartAsync();
         host.Put("old.txt", "content");
@@ -270,7 +270,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F10_Trash_FilesAndDirectories_ThenEmpty()
+    public async Task Trash_FilesAndDirectories_ThenEmpty()
     {
         using var host = await PluginHost.StartAsync();
         host.Put("junk.txt", "1");
@@ -287,7 +287,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F11_VirtualDirectories_FromSettingsAndAMPLogs_ReachedThroughVDSPaths()
+    public async Task VirtualDirectories_FromSettingsAndAMPLogs_ReachedThroughVDSPaths()
     {
         var extra = Directory.CreateTempSubdirectory("fmextra").FullName;
         try
@@ -310,7 +310,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F12_Settings_BasePathFollowsTheAppUnlessOverridden_AndHoneypotOffClearsBans()
+    public async Task Settings_BasePathFollowsTheAppUnlessOverridden_AndHoneypotOffClearsBans()
     {
         using (var host = await PluginHost.StartAsync())
         {
@@ -339,7 +339,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F13_SftpServerStart_IsRefusedByTheLicenceCheck_AndThePluginGoesOn()
+    public async Task SftpServerStart_IsRefusedByTheLicenceCheck_AndThePluginGoesOn()
     {
         using var host = await PluginHost.StartAsync();
         host.Put("still.txt", "works");
@@ -351,7 +351,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F14_FtpAuthProvider_AcceptsRefusesAndBansHoneypotLogins()
+    public async Task FtpAuthProvider_AcceptsRefusesAndBansHoneypotLogins()
     {
         using var host = await PluginHost.StartAsync();
         host.Auth.AddUser("alice", "secret");
@@ -383,7 +383,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F14_SftpFileSystem_ListsCreatesWritesReadsRenamesMovesAndTrashes()
+    public async Task SftpFileSystem_ListsCreatesWritesReadsRenamesMovesAndTrashes()
     {
         using var host = await PluginHost.StartAsync();
         host.Put("top.txt", "top");
@@ -412,7 +412,7 @@ public class FileManagerPluginTests
     }
 
     [Fact]
-    public async Task F14_SftpFileSystem_TimesRoundTrip()
+    public async Task SftpFileSystem_TimesRoundTrip()
     {
         using var host = await PluginHost.StartAsync();
         host.Put("dated.txt", "d");

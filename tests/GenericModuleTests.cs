@@ -15,7 +15,7 @@ namespace Tests;
 public class GenericModuleTests
 {
     [Fact]
-    public async Task G1_LoadsSettingsManifestAndMetaconfig()
+    public async Task LoadsSettingsManifestAndMetaconfig()
     {
         using var i = new Instance(
             kvp: ["App.MaxUsers=20",
@@ -45,7 +45,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G2_WritesAndMergesConfigFiles()
+    public async Task WritesAndMergesConfigFiles()
     {
         using var i = new Instance(
             kvp: [],
@@ -89,7 +89,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G3_ImportsConfigFilesAndSeedsNewSettings()
+    public async Task ImportsConfigFilesAndSeedsNewSettings()
     {
         using var i = new Instance(
             kvp: ["""App.AppSettings={"IniVal":"1","KvpVal":"1","JsonVal":"1","XmlVal":"1"}"""],
@@ -117,7 +117,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G4_SaveChangesSavesRewritesAndSendsTheLiveCommand()
+    public async Task SaveChangesSavesRewritesAndSendsTheLiveCommand()
     {
         using var i = new Instance(
             kvp: [.. EchoServer, "App.SupportsLiveSettingsChanges=True", "App.LiveSettingChangeCommandFormat=set {0} {1}"],
@@ -136,7 +136,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G5_RunsTheServerWithConsoleInputAndOutput()
+    public async Task RunsTheServerWithConsoleInputAndOutput()
     {
         using var i = new Instance(kvp: [.. EchoServer, "App.MaxUsers=12"], specs: [], files: []);
         await i.StartAsync();
@@ -156,7 +156,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G6_LogFileLinesReachTheConsole()
+    public async Task LogFileLinesReachTheConsole()
     {
         using var i = new Instance(kvp: [.. EchoServer, "App.ConsoleLogFile=logs/server.log"], specs: [], files: []);
         await i.StartAsync();
@@ -171,7 +171,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G7_DiscoversToolsAndRefreshes()
+    public async Task DiscoversToolsAndRefreshes()
     {
         var tree = Path.Combine(Path.GetTempPath(), "gmtools-" + Guid.NewGuid().ToString("N"));
         foreach (var dir in new[] { "jdk-17.0.2", "jdk-21.0.1" })
@@ -201,7 +201,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G8_FetchesRemoteOptionsInJsonXmlAndRegexForm()
+    public async Task FetchesRemoteOptionsInJsonXmlAndRegexForm()
     {
         var port = FreePort();
         var requests = new ConcurrentQueue<string>();
@@ -251,7 +251,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G9_DefaultSchedulesWithAndWithoutSteamCMD()
+    public async Task DefaultSchedulesWithAndWithoutSteamCMD()
     {
         using (var plain = new Instance(kvp: [], specs: [], files: []))
         {
@@ -271,7 +271,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G10_SteamCMDHelperGetsWorkingDirectoryAndCurrentApp()
+    public async Task SteamCMDHelperGetsWorkingDirectoryAndCurrentApp()
     {
         using var i = new Instance(kvp: [SteamSources, "App.RootDir=./root/"], specs: [new { FieldName = "Branch", DefaultValue = "beta" }, new { FieldName = "BetaName", DefaultValue = "public-beta" }], files: []);
         var steam = new Steamcmdhelper();
@@ -294,7 +294,7 @@ public class GenericModuleTests
     }
 
     [Fact]
-    public async Task G11_MigratesBackupExclusionFiles()
+    public async Task MigratesBackupExclusionFiles()
     {
         using var i = new Instance(kvp: [], specs: [], files: []);
         File.WriteAllLines("backupExclusions.conf", ["dir/sub/world.dat", "server.log", "logs|*.log"]);
