@@ -53,12 +53,12 @@ public class FileManagerPluginTests
             return host;
         }
 
-        public string P(string relative) => Path.Combine(App, relative);
+        public string AppPath(string relative) => Path.Combine(App, relative);
 
         public void Put(string relative, string text)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(P(relative))!);
-            File.WriteAllText(P(relative), text);
+            Directory.CreateDirectory(Path.GetDirectoryName(AppPath(relative))!);
+            File.WriteAllText(AppPath(relative), text);
         }
 
         public void Dispose()
@@ -126,7 +126,7 @@ public class FileManagerPluginTests
         Assert.Equal("hello world", Text(first.Result!) + Text(rest.Result!));
 
         var direct = host.Features.RequestFeature<IWSTransferHandler>()!.GetFile(new Uri("http://amp.local/dir/file.txt"), host.Admin);
-        Assert.Equal(host.P("dir/file.txt"), direct.FullName);
+        Assert.Equal(host.AppPath("dir/file.txt"), direct.FullName);
         Assert.Null(host.Features.RequestFeature<IWSTransferHandler>()!.GetFile(new Uri("http://amp.local/dir/file.txt"), Without(FileManagerPermissions.DownloadFiles)));
     }
 
@@ -136,37 +136,37 @@ public class FileManagerPluginTests
         using var host = await PluginHost.StartAsync();
 
         Assert.True((await host.Web.WriteFileChunk("up/new.txt", B64("hello "), 0, false)).Status);
-        Assert.True(File.Exists(host.P($"up/new.txt.uploading-{host.Admin.SessionID}")));
+        Assert.True(File.Exists(host.AppPath($"up/new.txt.uploading-{host.Admin.SessionID}")));
         Assert.True((await host.Web.WriteFileChunk("up/new.txt", B64("world"), 6, true)).Status);
-        Assert.Equal("hello world", File.ReadAllText(host.P("up/new.txt")));
-        Assert.Equal(["new.txt"], Directory.GetFiles(host.P("up")).Select(Path.GetFileName));
+        Assert.Equal("hello world", File.ReadAllText(host.AppPath("up/new.txt")));
+        Assert.Equal(["new.txt"], Directory.GetFiles(host.AppPath("up")).Select(Path.GetFileName));
 
         Assert.True((await host.Web.WriteFileChunk("empty.txt", "", 0, true)).Status);
-        Assert.Equal(0, new FileInfo(host.P("empty.txt")).Length);
+        Assert.Equal(0, new FileInfo(host.AppPath("empty.txt")).Length);
 
         host.Web.AppendFileChunk("log.txt", "data:text/plain;base64," + B64("one "), true);
         host.Web.AppendFileChunk("log.txt", "data:text/plain;base64," + B64("two"), false);
-        Assert.Equal("one two", File.ReadAllText(host.P("log.txt")));
+        Assert.Equal("one two", File.ReadAllText(host.AppPath("log.txt")));
 
         Assert.True((await host.Web.WriteFileChunk("held.txt", B64("part"), 0, false)).Status);
         Assert.True(host.Web.ReleaseFileUploadLock("held.txt").Status);
         Assert.True((await host.Web.WriteFileChunk("held.txt", B64("again"), 0, true)).Status);
-        Assert.Equal("again", File.ReadAllText(host.P("held.txt")));
+        Assert.Equal("again", File.ReadAllText(host.AppPath("held.txt")));
 
         var handler = host.Features.RequestFeature<IWSTransferHandler>()!;
         Assert.True(await handler.SetFileAsync(new Uri("http://amp.local/direct.txt"), host.Admin, new MemoryStream(Encoding.UTF8.GetBytes("direct"))));
-        Assert.Equal("direct", File.ReadAllText(host.P("direct.txt")));
+        Assert.Equal("direct", File.ReadAllText(host.AppPath("direct.txt")));
     }
 
     [Fact]
     public async Task Folders_UploadWithRelativePaths_AndDownloadAsZip()
     {
         using var host = await PluginHost.StartAsync();
-        Directory.CreateDirectory(host.P("target"));
+        Directory.CreateDirectory(host.AppPath("target"));
 
         var upload = await host.Web.UploadFolder("target", [new FolderUploadFile { RelativePath = "x/y.txt", Base64Data = B64("why") }]);
         Assert.True(upload.Status);
-        Assert.Equal("why", File.ReadAllText(host.P("target/x/y.txt")));
+        Assert.Equal("why", File.ReadAllText(host.AppPath("target/x/y.txt")));
 
         var zipped = await host.Web.DownloadFolderAsZip("target");
         using var zip = new ZipArchive(new MemoryStream(Convert.FromBase64String(zipped.Result!)));
@@ -210,7 +210,7 @@ public class FileManagerPluginTests
 
         var created = (RunningTask)await host.Web.CreateArchive("pack");
         Assert.Equal(TaskState.Completed, created.State);
-        using (var zip = ZipFile.OpenRead(host.P("pack.zip")))
+        using (var zip = ZipFile.OpenRead(host.AppPath("pack.zip")))
             Assert.Equal(["bin/notes.txt", "bin/tool.exe", "readme.txt"], zip.Entries.Select(e => e.FullName).Order());
 
         Assert.True(host.Settings.SetValue("FileManagerPlugin.Security.RestrictUploadExtensions", "True"));
@@ -218,9 +218,9 @@ public class FileManagerPluginTests
         var extract = (RunningTask)host.Web.ExtractArchive("pack.zip", "out");
         Assert.Equal(TaskState.Completed, await extract.WaitForCompletionAsync());
 
-        Assert.Equal("read", File.ReadAllText(host.P("out/readme.txt")));
-        Assert.Equal("notes", File.ReadAllText(host.P("out/bin/notes.txt")));
-        Assert.False(File.Exists(host.P("out/bin/tool.exe")));
+        Assert.Equal("read", File.ReadAllText(host.AppPath("out/readme.txt")));
+        Assert.Equal("notes", File.ReadAllText(host.AppPath("out/bin/notes.txt")));
+        Assert.False(File.Exists(host.AppPath("out/bin/tool.exe")));
     }
 
     [Fact]
@@ -248,7 +248,7 @@ public class FileManagerPluginTests
         await serve;
         listener.Stop();
 
-        Assert.Equal(body, File.ReadAllBytes(host.P("map.dat")));
+        Assert.Equal(body, File.ReadAllBytes(host.AppPath("map.dat")));
         Assert.Equal(100, task.ProgressPercent);
     }
 
@@ -263,10 +263,10 @@ public class FileManagerPluginTests
         Assert.True(host.Web.CopyFile("new.txt", "made").Status);
         Assert.True(host.Web.RenameDirectory("made", "renamed").Status);
 
-        Assert.False(File.Exists(host.P("old.txt")));
-        Assert.Equal("content", File.ReadAllText(host.P("new.txt")));
-        Assert.Equal("content", File.ReadAllText(host.P("renamed/new.txt")));
-        Assert.False(Directory.Exists(host.P("made")));
+        Assert.False(File.Exists(host.AppPath("old.txt")));
+        Assert.Equal("content", File.ReadAllText(host.AppPath("new.txt")));
+        Assert.Equal("content", File.ReadAllText(host.AppPath("renamed/new.txt")));
+        Assert.False(Directory.Exists(host.AppPath("made")));
     }
 
     [Fact]
@@ -278,12 +278,12 @@ public class FileManagerPluginTests
 
         Assert.True(host.Web.TrashFile("junk.txt").Status);
         Assert.True(host.Web.TrashDirectory("old").Status);
-        Assert.Equal("1", File.ReadAllText(host.P(".trash/junk.txt")));
-        Assert.Equal("2", File.ReadAllText(host.P(".trash/old/inner.txt")));
-        Assert.False(File.Exists(host.P("junk.txt")) || Directory.Exists(host.P("old")));
+        Assert.Equal("1", File.ReadAllText(host.AppPath(".trash/junk.txt")));
+        Assert.Equal("2", File.ReadAllText(host.AppPath(".trash/old/inner.txt")));
+        Assert.False(File.Exists(host.AppPath("junk.txt")) || Directory.Exists(host.AppPath("old")));
 
         Assert.True(host.Web.EmptyTrash(".trash").Status);
-        Assert.False(Directory.Exists(host.P(".trash")));
+        Assert.False(Directory.Exists(host.AppPath(".trash")));
     }
 
     [Fact]
@@ -405,10 +405,10 @@ public class FileManagerPluginTests
         var renamed = fs.RenameTo(file, "slot2.txt")!;
         var moved = fs.MoveTo(renamed, fs.Root)!;
         Assert.Equal("/slot2.txt", moved.Path.StringPath);
-        Assert.Equal("progress", File.ReadAllText(host.P("slot2.txt")));
+        Assert.Equal("progress", File.ReadAllText(host.AppPath("slot2.txt")));
 
         fs.Trash(moved);
-        Assert.True(File.Exists(host.P(".trash/slot2.txt")) && !File.Exists(host.P("slot2.txt")));
+        Assert.True(File.Exists(host.AppPath(".trash/slot2.txt")) && !File.Exists(host.AppPath("slot2.txt")));
     }
 
     [Fact]
@@ -422,7 +422,7 @@ public class FileManagerPluginTests
 
         fs.SetTimes(node, new NodeTimeInfo(when, when, when));
 
-        Assert.Equal(when, File.GetLastWriteTimeUtc(host.P("dated.txt")));
+        Assert.Equal(when, File.GetLastWriteTimeUtc(host.AppPath("dated.txt")));
         Assert.Equal(when, fs.Times(node).LastWriteTime);
     }
 
@@ -454,7 +454,7 @@ public class FileManagerPluginTests
         Assert.Equal("This directory already exists", host.Web.CreateDirectory("pack").Reason);
         Assert.False((await host.Web.CreateArchive("pack")).Status);
         Assert.False(host.Web.DownloadFileFromURL(new Uri("http://127.0.0.1:9/dl.dat"), "").Status);
-        Assert.Equal(["a", "b", "not really", "mine"], new[] { "a.txt", "b.txt", "pack.zip", "dl.dat" }.Select(f => File.ReadAllText(host.P(f))));
+        Assert.Equal(["a", "b", "not really", "mine"], new[] { "a.txt", "b.txt", "pack.zip", "dl.dat" }.Select(f => File.ReadAllText(host.AppPath(f))));
     }
 
     [Fact]
@@ -469,7 +469,7 @@ public class FileManagerPluginTests
             Assert.Equal("Current security settings do not permit changing a files extension.", host.Web.RenameFile("config.txt", "config.sh").Reason);
             var fs = new TestFileSystem(limited, host.Web, host.Audit, host.Log);
             Assert.Null(fs.RenameTo(fs.List(fs.Root).Single(n => n.Name == "config.txt"), "config.sh"));
-            Assert.True(File.Exists(host.P("config.txt")) && !File.Exists(host.P("config.sh")));
+            Assert.True(File.Exists(host.AppPath("config.txt")) && !File.Exists(host.AppPath("config.sh")));
         }
         finally
         {
@@ -495,7 +495,7 @@ public class FileManagerPluginTests
             AmpSession.Current = host.Admin;
         }
         Assert.True((await host.Web.WriteFileChunk("big.bin", B64("-rest"), 5, true)).Status);
-        Assert.Equal("first-rest", File.ReadAllText(host.P("big.bin")));
+        Assert.Equal("first-rest", File.ReadAllText(host.AppPath("big.bin")));
     }
 
     [Fact]
@@ -507,7 +507,7 @@ public class FileManagerPluginTests
         host.Put("pack/tool.sh", "t");
 
         Assert.False((await host.Web.UploadFolder("pack", [new FolderUploadFile { RelativePath = "up/run.sh", Base64Data = B64("x") }])).Status);
-        Assert.False(File.Exists(host.P("pack/up/run.sh")));
+        Assert.False(File.Exists(host.AppPath("pack/up/run.sh")));
         Assert.Equal("Invalid file extension.", host.Web.DownloadFileFromURL(new Uri("http://127.0.0.1:9/tool.exe"), "").Reason);
         Assert.Equal("Invalid file extension.", (await host.Web.WriteFileChunk("Makefile", B64("all:"), 0, true)).Reason);
 
@@ -529,10 +529,10 @@ public class FileManagerPluginTests
 
         var fs = new TestFileSystem(host.Admin, host.Web, host.Audit, host.Log);
         Assert.ThrowsAny<IOException>(() => fs.Open(new FileNode("ghost.txt", fs.Root)));
-        Assert.False(File.Exists(host.P("ghost.txt")));
+        Assert.False(File.Exists(host.AppPath("ghost.txt")));
         var node = fs.List(fs.Root).Single(n => n.Name == "private.txt");
         Assert.ThrowsAny<IOException>(() => fs.SaveFrom(node, new BrokenStream()));
-        File.Open(host.P("private.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        File.Open(host.AppPath("private.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
     }
 
     // A client that drops mid-transfer.

@@ -390,7 +390,8 @@ public class GenericModuleTests
         public void WriteServerScript()
         {
             WriteServerFile("server.sh", "#!/bin/sh\necho \"started $1\"\nwhile read line; do\n  [ \"$line\" = quit ] && exit 0\n  echo \"got: $line\"\ndone\n");
-            File.SetUnixFileMode(ServerPath("server.sh"), (UnixFileMode)0x1ED);
+            File.SetUnixFileMode(ServerPath("server.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
+                | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
         }
 
         public void Dispose()
