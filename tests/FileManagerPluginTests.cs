@@ -82,7 +82,7 @@ public class FileManagerPluginTests
         public long Length(NodeBase node) => GetLength(node);
         public NodeBase? RenameTo(NodeBase node, string name) => Rename(node, name);
         public NodeBase? MoveTo(NodeBase node, DirectoryNode target) => Move(node, target);
-        public NodeBase Trash(NodeBase node) => Delete(node);
+        public NodeBase? Trash(NodeBase node) => Delete(node);
         public NodeTimeInfo Times(NodeBase node) => GetTimeInfo(node);
         public NodeBase? SetTimes(NodeBase node, NodeTimeInfo times) => SetTimeInfo(node, times);
     }

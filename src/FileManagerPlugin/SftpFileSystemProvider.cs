@@ -59,7 +59,7 @@ internal class SftpFileSystemProvider : ReadWriteFileSystemProvider
     protected override NodeBase Delete(NodeBase node)
     {
         if (!session.HasPermission(FileManagerPermissions.TrashFiles))
-            return node;
+            return null;
         session.UpdateLastActivity();
         AmpSession.Current = session;
 

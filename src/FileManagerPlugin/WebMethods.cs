@@ -252,7 +252,7 @@ namespace FileManagerPlugin
             if (AsDirectory)
             {
                 var directory = GetDirectory(ModifyPath, false);
-                if (!directory.Exists)
+                if (directory?.Exists != true)
                 {
                     return ActionResult.FailureReason("The specified path doesn't exist.");
                 }
@@ -262,7 +262,7 @@ namespace FileManagerPlugin
             else
             {
                 var file = GetFile(ModifyPath, false);
-                if (!file.Exists)
+                if (file?.Exists != true)
                 {
                     return ActionResult.FailureReason("The specified file doesn't exist.");
                 }
@@ -849,11 +849,13 @@ namespace FileManagerPlugin
                 return ActionResult<string>.FailureReason("File not found.");
             }
 
+            // Reads keep their own entry: an upload to the same name holds Filename, which can't contain ':'
+            var streamKey = "read:" + Filename;
             FileStreamOccupancy fileStreamInfo;
 
             lock (_openFileStreamsLock)
             {
-                if (!_openFileStreams.TryGetValue(Filename, out fileStreamInfo))
+                if (!_openFileStreams.TryGetValue(streamKey, out fileStreamInfo))
                 {
                     fileStreamInfo = new FileStreamOccupancy(new FileStream(
                         file.FullName,
@@ -864,7 +866,7 @@ namespace FileManagerPlugin
                         FileOptions.SequentialScan | FileOptions.Asynchronous
                     ), DateTime.UtcNow, Guid.Empty);
 
-                    _openFileStreams.TryAdd(Filename, fileStreamInfo);
+                    _openFileStreams.TryAdd(streamKey, fileStreamInfo);
                 }
                 else
                 {
@@ -883,7 +885,7 @@ namespace FileManagerPlugin
             {
                 lock (_openFileStreamsLock)
                 {
-                    if (!_openFileStreams.TryGetValue(Filename, out var current) || !ReferenceEquals(current, fileStreamInfo))
+                    if (!_openFileStreams.TryGetValue(streamKey, out var current) || !ReferenceEquals(current, fileStreamInfo))
                     {
                         return ActionResult<string>.FailureReason("The requested file stream is no longer available.");
                     }
@@ -908,9 +910,9 @@ namespace FileManagerPlugin
                 {
                     lock (_openFileStreamsLock)
                     {
-                        if (_openFileStreams.TryGetValue(Filename, out var current) && ReferenceEquals(current, fileStreamInfo))
+                        if (_openFileStreams.TryGetValue(streamKey, out var current) && ReferenceEquals(current, fileStreamInfo))
                         {
-                            _openFileStreams.TryRemove(Filename, out _);
+                            _openFileStreams.TryRemove(streamKey, out _);
                         }
                     }
 
@@ -1499,8 +1501,9 @@ namespace FileManagerPlugin
 
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                _log.WriteException(ex);
                 return false;
             }
         }

@@ -116,7 +116,7 @@ namespace Rebex.IO.FileSystem
         protected abstract NodeTimeInfo GetTimeInfo(NodeBase node);
         protected abstract DirectoryNode? CreateDirectory(DirectoryNode parent, DirectoryNode child);
         protected abstract FileNode? CreateFile(DirectoryNode parent, FileNode child);
-        protected abstract NodeBase Delete(NodeBase node);
+        protected abstract NodeBase? Delete(NodeBase node);
         protected abstract NodeBase? Move(NodeBase toBeMovedNode, DirectoryNode targetDirectory);
         protected abstract NodeBase? Rename(NodeBase node, string newName);
         protected abstract NodeBase? SaveContent(NodeBase node, NodeContent content);
