@@ -32,6 +32,7 @@ namespace GenericModule
 			var executable = app.GetTemplatedValue(os == SupportedOS.Windows ? app.ExecutableWin : app.ExecutableLinux, os);
 			var local = Path.Combine(BaseDirectory, executable);
 
+			process?.Dispose();
 			process = new Process
 			{
 				EnableRaisingEvents = true,

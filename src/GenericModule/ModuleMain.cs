@@ -140,7 +140,7 @@ namespace GenericModule
                                 ".json" => "jsonkvp",
                                 ".properties" => "kvp",
                                 ".ini" => "ini",
-                                _ => extension[1..],
+                                _ => extension.TrimStart('.'),
                             };
                         }
                     }

@@ -99,7 +99,7 @@ namespace GenericModule
 					".json" => "jsonkvp",
 					".properties" => "kvp",
 					".ini" => "ini",
-					_ => pathExtension[1..],
+					_ => pathExtension.TrimStart('.'),
 				};
 			}
             else
