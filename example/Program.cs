@@ -64,7 +64,7 @@ async Task<object?> CallMethod(object target, string name, JObject input)
     var method = target.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
         .Where(m => m.GetCustomAttribute<JSONMethodAttribute>() != null && (m.Name == name || m.Name.EndsWith("." + name)))
         .OrderBy(m => m.IsPublic ? 0 : 1)
-        .FirstOrDefault(m => m.GetParameters().All(p => p.HasDefaultValue || input.ContainsKey(p.Name!)))
+        .FirstOrDefault(m => m.GetParameters().All(p => p.HasDefaultValue || input.TryGetValue(p.Name!, StringComparison.OrdinalIgnoreCase, out _)))
         ?? throw new InvalidOperationException($"Unknown method {name}, or a parameter is missing");
 
     var arguments = method.GetParameters().Select(p => input.TryGetValue(p.Name!, StringComparison.OrdinalIgnoreCase, out var value)
@@ -73,7 +73,7 @@ async Task<object?> CallMethod(object target, string name, JObject input)
     if (result is Task task)
     {
         await task;
-        result = task.GetType().IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
+        result = method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
     }
 
     if (result is RunningTask running)
